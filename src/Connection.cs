@@ -70,6 +70,12 @@ namespace Connection
 
         public virtual Variable Variable_Second { get; } = null;
 
+        /// <summary>要連線的服務及要監聽的特徵，取自 Variable.BLE</summary>
+        Dictionary<string, List<string>> BLE_Service => new Dictionary<string, List<string>>
+        {
+            { Variable.BLE.BLE_Collection, new List<string> { Variable.BLE.BLE_Characteristics_Listen } }
+        };
+
         protected ConnectionKeep ConnectionKeep { get; set; } = new ConnectionKeep(TimeSpan.MaxValue, null);
 
         Stopwatch LastCommandSend { get; set; } = new Stopwatch();

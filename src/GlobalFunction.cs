@@ -66,8 +66,8 @@ namespace Connection
             int p = bigarrayString.IndexOf(arrary);
             // Each byte takes three characters, so the character offset divided by 3 is the byte
             // index. For example, {01,02,03} searched for {02,03} matches at offset 3, which is
-            // index 1.
-            return p == 0 ? 0 : p / 3;
+            // index 1. Not found gives -1.
+            return p < 0 ? -1 : p / 3;
         }
 
         /// <summary>

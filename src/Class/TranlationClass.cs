@@ -100,6 +100,16 @@ namespace Connection.Class.GATT
 {
     public class ConnectionResult
     {
+        public ConnectionResult()
+        {
+        }
+
+        public ConnectionResult(bool Complete, string Message)
+        {
+            this.Complete = Complete;
+            this.Message = Message;
+        }
+
         /// <summary>
         /// 嘗試連線的結果
         /// </summary>
@@ -120,6 +130,12 @@ namespace Connection.Class.GATT
         public bool? IsPaired { get; set; }
         public bool HasError { get; set; }
         public string ErrorMessage { get; set; }
+        public bool Complete { get; set; }
+        public string Message { get; set; }
+        /// <summary>
+        /// 服務 UUID 對應其特徵 UUID
+        /// </summary>
+        public Dictionary<string, List<string>> Claims { get; set; } = new Dictionary<string, List<string>>();
     }
 
     public class DeviceAddedEventArgs
