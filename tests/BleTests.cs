@@ -13,11 +13,11 @@ namespace Connection.Tests
             ["180f"] = new List<string> { "2a19" },
         };
 
-        static Variable Settings(string write = "fff2") =>
-            new Variable(USB.BaudRate.BaudRate9600, 0, 0, new Variable.BLE_Information("Meter", "fff0", "fff1", write, 20));
+        static Variable Settings(string write = "fff2", string listen = "fff1") =>
+            new Variable(USB.BaudRate.BaudRate9600, 0, 0, new Variable.BLE_Information("Meter", "fff0", listen, write, 20));
 
         [Fact]
-        public void ScannerForwardsTheWatcherEventsOfPeripheralsMatchingTheFilter()
+        public async Task ScannerForwardsTheWatcherEventsOfPeripheralsMatchingTheFilter()
         {
             var added = new BlockingCollection<WatcherDevice>();
             var updated = new BlockingCollection<WatcherDevice>();
@@ -51,7 +51,7 @@ namespace Connection.Tests
                 Assert.Empty(added);
                 Assert.Equal(new Dictionary<ulong, int> { [0xA1] = -40 }, signals.Next());
 
-                Assert.Equal("Paired", PairingHelper.PairDeviceAsync("scan-1").Result.Status);
+                Assert.Equal("Paired", (await PairingHelper.PairDeviceAsync("scan-1")).Status);
                 Assert.True(updated.Next().IsPaired);
                 StandInRadio.Remove("scan-1");
                 Assert.Equal("scan-1", removed.Next().Id);
@@ -128,8 +128,14 @@ namespace Connection.Tests
                 Assert.False(connection.Connected);
                 StandInRadio.SetInRange("ble-connect", true);
                 StandInRadio.SetInRange("ble-connect", false);
-                connection.Dispose();
                 Assert.Empty(links);
+
+                StandInRadio.SetInRange("ble-connect", true);
+                connection.Settings = Settings(listen: "fff9");
+                var unheard = await connection.ConnectWithBLE("ble-connect");
+                Assert.Equal((false, "Characteristic fff9 not found"), (unheard.Complete, unheard.Message));
+                Assert.Empty(unheard.Claims);
+                Assert.False(connection.Connected);
             }
             finally
             {
