@@ -185,8 +185,8 @@ namespace Connection
             {
 
                 // A keep-alive is sent only after the link has been idle longer than
-                // Frequency_KeepConnect and no send is in progress. Both sends and received data
-                // restart LastCommandSend.
+                // Frequency_KeepConnect and no send is in progress. Sends, received data and a new
+                // BLE link restart LastCommandSend.
                 if (LastCommandSend.Elapsed.Ticks > (ConnectionKeep.Frequency_KeepConnect).Ticks && !IsCommunication)
                 {
                     var monitor = dataMonitor;
@@ -205,10 +205,14 @@ namespace Connection
                 }
                 try
                 {
-                    // Dispose cancels this token, which ends the loop.
-                    await Task.Delay(ConnectionKeep.Frequency_KeepConnect, CancellationTokenSource.Token).ConfigureAwait(false);
+                    // Dispose cancels this token, which ends the loop. Task.Delay takes at most
+                    // uint.MaxValue - 1 ms, so a longer period, such as the default TimeSpan.MaxValue,
+                    // waits that long.
+                    await Task.Delay(TimeSpan.FromMilliseconds(Math.Min(ConnectionKeep.Frequency_KeepConnect.TotalMilliseconds, uint.MaxValue - 1)), CancellationTokenSource.Token).ConfigureAwait(false);
                 }
                 catch (TaskCanceledException) { break; }
+                // Dispose may have disposed the token source while a keep-alive was running.
+                catch (ObjectDisposedException) { break; }
             }
         }
 
@@ -243,7 +247,8 @@ namespace Connection
             //請用 await 取得返回值，因為設備連線不需要卡住UI
 
             var bluetoothLEDevice = await Windows.Devices.Bluetooth.BluetoothLEDevice.FromIdAsync(deviceID);
-
+            if (bluetoothLEDevice == null)
+                return new ConnectionResult() { Complete = false, Message = "Device not found" };
 
             if (!bluetoothLEDevice.DeviceInformation.Pairing.IsPaired)
             {
@@ -265,14 +270,16 @@ namespace Connection
             }
 
             dataMonitor = new DataMonitor(deviceID);
-            // OnConnected is raised here, before ConnectAsync runs, so subscribers receive it
-            // whatever the connect result is.
-            NotifyBLEConnected();
             var connectResult = await dataMonitor.ConnectAsync(BLE_Service).ConfigureAwait(false);
             ConnectionResult result = new ConnectionResult(connectResult.Complete, connectResult.Message);
             if (connectResult.Complete)
             {
                 dataMonitor.OnDataReceived += ReceivedMessage;
+                // OnConnected is raised only once the link is up and heard, so a failed attempt
+                // raises none.
+                NotifyBLEConnected();
+                // The idle time before a keep-alive counts from the moment the link is up.
+                LastCommandSend.Restart();
                 // Claims maps each service UUID to its characteristic UUIDs. A service with two
                 // characteristics yields one key with a two-item list. Services with no
                 // characteristics get no key.

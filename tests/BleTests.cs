@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Reflection;
 using Bluetooth.GATT;
 using Connection.Class;
 using Connection.Class.GATT;
@@ -105,6 +106,8 @@ namespace Connection.Tests
             var links = Behind.Links(connection);
             try
             {
+                var unknown = await connection.ConnectWithBLE("no-such-id");
+                Assert.Equal((false, "Device not found"), (unknown.Complete, unknown.Message));
                 var refused = await connection.ConnectWithBLE("ble-connect");
                 Assert.Equal((false, "Device has not Paired"), (refused.Complete, refused.Message));
                 Assert.Empty(links);
@@ -136,6 +139,11 @@ namespace Connection.Tests
                 Assert.Equal((false, "Characteristic fff9 not found"), (unheard.Complete, unheard.Message));
                 Assert.Empty(unheard.Claims);
                 Assert.False(connection.Connected);
+                Assert.Empty(links);
+
+                connection.Settings = Settings();
+                Assert.True((await connection.ConnectWithBLE("ble-connect")).Complete);
+                Assert.Equal("connected", links.Next());
             }
             finally
             {
@@ -204,6 +212,18 @@ namespace Connection.Tests
             {
                 connection.Dispose();
             }
+        }
+
+        [Fact]
+        public void KeepConnectWithTheDefaultConnectionKeepWaitsUntilDispose()
+        {
+            const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+            var connection = Behind.Ble(Settings());
+            // What a connection has when its InitBLE sets no ConnectionKeep. KeepConnect runs on
+            // this thread, so a fault in it fails this test instead of ending the run.
+            typeof(Connection).GetProperty("ConnectionKeep", Private).SetValue(connection, new ConnectionKeep(TimeSpan.MaxValue, null));
+            typeof(Connection).GetMethod("KeepConnect", Private).Invoke(connection, null);
+            connection.Dispose();
         }
     }
 }
