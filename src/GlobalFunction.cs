@@ -163,11 +163,17 @@ namespace Connection
             // thread pool. Otherwise they would post back to the thread blocked on .Result below
             // and never run.
             SynchronizationContext.SetSynchronizationContext(null);
-            // Blocks the calling thread. Any failure arrives wrapped in an AggregateException.
-            T t = func().Result;
-            // Puts the caller's context back once the result is in.
-            SynchronizationContext.SetSynchronizationContext(old);
-            return t;
+            try
+            {
+                // Blocks the calling thread. Any failure arrives wrapped in an AggregateException.
+                T t = func().Result;
+                return t;
+            }
+            finally
+            {
+                // Puts the caller's context back once the result is in, or once func has failed.
+                SynchronizationContext.SetSynchronizationContext(old);
+            }
         }
 
         /// <summary>
@@ -242,22 +248,22 @@ namespace Connection
                     for (int i = 0; i < o.Length; i++)
                     {
                         // The index goes into the header. For example, "  Data: \r\n" becomes "
-                        // Data:[0] \r\n".
-                        sb.Append(name.Replace(":", string.Format(":[{0}]", i)));
+                        // Data:[0] \r\n". A null name adds no header here either.
+                        sb.Append(name?.Replace(":", string.Format(":[{0}]", i)));
                         sb.Append(ck(縮排 + 2)).AppendLine(ByteToHexString(o[i].ToArray(), ", "));
                     }
                     break;
                 case List<int>[] o:
                     for (int i = 0; i < o.Length; i++)
                     {
-                        sb.Append(name.Replace(":", string.Format(":[{0}]", i)));
+                        sb.Append(name?.Replace(":", string.Format(":[{0}]", i)));
                         sb.Append(ck(縮排 + 2)).AppendLine(string.Join(", ", o[i]));
                     }
                     break;
                 case List<double>[] o:
                     for (int i = 0; i < o.Length; i++)
                     {
-                        sb.Append(name.Replace(":", string.Format(":[{0}]", i)));
+                        sb.Append(name?.Replace(":", string.Format(":[{0}]", i)));
                         sb.Append(ck(縮排 + 2)).AppendLine(string.Join(", ", o[i]));
                     }
                     break;
@@ -281,7 +287,7 @@ namespace Connection
                 case IList[] o:
                     for (int i = 0; i < o.Length; i++)
                     {
-                        sb.Append(name.Replace(":", string.Format(":[{0}]", i)));
+                        sb.Append(name?.Replace(":", string.Format(":[{0}]", i)));
                         sb.Append(ck(縮排 + 2)).AppendLine(string.Join(", ", o[i]));
                     }
                     break;

@@ -102,6 +102,8 @@ namespace Connection.Tests
             {
                 Assert.Equal(42, GlobalFunction.InvokeAsyncMethod(async () => { await Task.Yield(); return 6 * 7; }));
                 Assert.Same(context, SynchronizationContext.Current);
+                Assert.Throws<AggregateException>(() => GlobalFunction.InvokeAsyncMethod<int>(async () => { await Task.Yield(); throw new TimeoutException(); }));
+                Assert.Same(context, SynchronizationContext.Current);
             }
             finally
             {
@@ -131,6 +133,10 @@ namespace Connection.Tests
             GlobalFunction.PrintAllProperties(new Reading(), ref dump);
 
             Assert.Equal($"Name: probe{n}Inner: \r\n  Level: 3{n}{n}Values: \r\n  1, 2{n}Raw: \r\n  0A, FF{n}{n}", dump.ToString());
+
+            GlobalFunction.PrintAllProperties(new[] { new List<int> { 1, 2 }, new List<int> { 3 } }, ref dump);
+
+            Assert.Equal($"  1, 2{n}  3{n}{n}", dump.ToString());
         }
 
         [Fact]
