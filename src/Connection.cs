@@ -80,7 +80,7 @@ namespace Connection
 
         Stopwatch LastCommandSend { get; set; } = new Stopwatch();
         CancellationTokenSource CancellationTokenSource { get; set; } = null;
-        readonly AutoResetEvent ManualResetEventSlim = new AutoResetEvent(false);
+        readonly AutoResetEvent WaitConnectEvent = new AutoResetEvent(false);
         private bool Disposed = false;
 
         private static readonly object _scanLock = new object();
@@ -322,7 +322,7 @@ namespace Connection
                 {
                     // While a device is bound, the watcher sleeps until a disconnect or Dispose
                     // sets the event.
-                    ManualResetEventSlim.WaitOne();
+                    WaitConnectEvent.WaitOne();
                     continue;
                 }
 
@@ -347,8 +347,8 @@ namespace Connection
 
                 // If no device is found, the scan repeats every 200 ms, or sooner when the event
                 // is set.
-                if (ManualResetEventSlim.WaitOne(200))
-                    ManualResetEventSlim.Reset();
+                if (WaitConnectEvent.WaitOne(200))
+                    WaitConnectEvent.Reset();
             }
         }
 
@@ -409,7 +409,7 @@ namespace Connection
 
                     if (!Disposed)
                     {
-                        try { ManualResetEventSlim.Set(); }
+                        try { WaitConnectEvent.Set(); }
                         catch (ObjectDisposedException) { }
                     }
                     OnDisConnected?.Invoke();
@@ -448,7 +448,7 @@ namespace Connection
 
             if (!Disposed)
             {
-                try { ManualResetEventSlim.Set(); }
+                try { WaitConnectEvent.Set(); }
                 catch (ObjectDisposedException) { }
             }
 
@@ -498,10 +498,10 @@ namespace Connection
             if (Disposing)
             {
                 CancellationTokenSource?.Cancel();
-                ManualResetEventSlim?.Set();
+                WaitConnectEvent?.Set();
 
                 CancellationTokenSource?.Dispose();
-                ManualResetEventSlim.Dispose();
+                WaitConnectEvent.Dispose();
                 _resolveEvent?.Dispose();
                 HID_Disconnect();
                 var hadMonitor = dataMonitor != null;

@@ -207,7 +207,7 @@ namespace Connection
             if (!append) stringbuilder.Clear();
             var sb = new StringBuilder(stringbuilder.ToString());
             // A name turns into an indented "name: " header line. A null name adds no header.
-            name = name == null ? null : $"{ck(縮排)}{name}: \r\n";
+            name = name == null ? null : $"{Indent(縮排)}{name}: \r\n";
             // Case order matters. byte[], typed lists and typed list arrays also match IList or
             // IList[], so they must come before those general cases.
             switch (obj)
@@ -216,33 +216,33 @@ namespace Connection
                     foreach (var i in o)
                     {
                         sb.Append(name);
-                        sb.Append($"{ck(縮排 + 2)}{i.Key}: ");
-                        sb.Append(ck(縮排 + 2)).AppendLine(string.Join(", ", i.Value));
+                        sb.Append($"{Indent(縮排 + 2)}{i.Key}: ");
+                        sb.Append(Indent(縮排 + 2)).AppendLine(string.Join(", ", i.Value));
                     }
                     break;
                 case List<int> o:
                     sb.Append(name);
-                    sb.Append(ck(縮排 + 2)).Append(string.Join(", ", o));
+                    sb.Append(Indent(縮排 + 2)).Append(string.Join(", ", o));
                     break;
                 case List<double> o:
                     sb.Append(name);
-                    sb.Append(ck(縮排 + 2)).Append(string.Join(", ", o));
+                    sb.Append(Indent(縮排 + 2)).Append(string.Join(", ", o));
                     break;
                 case List<string> o:
                     sb.Append(name);
-                    sb.Append(ck(縮排 + 2)).Append(string.Join(",", o));
+                    sb.Append(Indent(縮排 + 2)).Append(string.Join(",", o));
                     break;
                 case int[] o:
                     sb.Append(name);
-                    sb.Append(ck(縮排 + 2)).Append(string.Join(", ", o));
+                    sb.Append(Indent(縮排 + 2)).Append(string.Join(", ", o));
                     break;
                 case byte[] o:
                     sb.Append(name);
-                    sb.Append(ck(縮排 + 2)).Append(ByteToHexString(o, ", "));
+                    sb.Append(Indent(縮排 + 2)).Append(ByteToHexString(o, ", "));
                     break;
                 case List<byte> o:
                     sb.Append(name);
-                    sb.Append(ck(縮排 + 2)).Append(ByteToHexString(o.ToArray(), ", "));
+                    sb.Append(Indent(縮排 + 2)).Append(ByteToHexString(o.ToArray(), ", "));
                     break;
                 case List<byte>[] o:
                     for (int i = 0; i < o.Length; i++)
@@ -250,45 +250,45 @@ namespace Connection
                         // The index goes into the header. For example, "  Data: \r\n" becomes "
                         // Data:[0] \r\n". A null name adds no header here either.
                         sb.Append(name?.Replace(":", string.Format(":[{0}]", i)));
-                        sb.Append(ck(縮排 + 2)).AppendLine(ByteToHexString(o[i].ToArray(), ", "));
+                        sb.Append(Indent(縮排 + 2)).AppendLine(ByteToHexString(o[i].ToArray(), ", "));
                     }
                     break;
                 case List<int>[] o:
                     for (int i = 0; i < o.Length; i++)
                     {
                         sb.Append(name?.Replace(":", string.Format(":[{0}]", i)));
-                        sb.Append(ck(縮排 + 2)).AppendLine(string.Join(", ", o[i]));
+                        sb.Append(Indent(縮排 + 2)).AppendLine(string.Join(", ", o[i]));
                     }
                     break;
                 case List<double>[] o:
                     for (int i = 0; i < o.Length; i++)
                     {
                         sb.Append(name?.Replace(":", string.Format(":[{0}]", i)));
-                        sb.Append(ck(縮排 + 2)).AppendLine(string.Join(", ", o[i]));
+                        sb.Append(Indent(縮排 + 2)).AppendLine(string.Join(", ", o[i]));
                     }
                     break;
                 case List<DateTime> o:
                     sb.Append(name);
-                    sb.Append(ck(縮排 + 2)).Append(string.Join(", ", o.Select(x => x.ToString("yyyy-MM-dd HH:mm:ss"))));
+                    sb.Append(Indent(縮排 + 2)).Append(string.Join(", ", o.Select(x => x.ToString("yyyy-MM-dd HH:mm:ss"))));
                     break;
                 case List<DateTimeOffset> o:
                     sb.Append(name);
-                    sb.Append(ck(縮排 + 2)).Append(string.Join(", ", o.Select(x => x.ToString("yyyy-MM-dd HH:mm:ss"))));
+                    sb.Append(Indent(縮排 + 2)).Append(string.Join(", ", o.Select(x => x.ToString("yyyy-MM-dd HH:mm:ss"))));
                     break;
                 case DateTime o:
                     // Scalars drop the header's line break so the name and the value share a line.
                     if (name != null) sb.Append(name.Replace("\r\n", ""));
-                    sb.Append(ck(縮排 + 2)).Append(o.ToString("yyyy-MM-dd HH:mm:ss"));
+                    sb.Append(Indent(縮排 + 2)).Append(o.ToString("yyyy-MM-dd HH:mm:ss"));
                     break;
                 case DateTimeOffset o:
                     if (name != null) sb.Append(name.Replace("\r\n", ""));
-                    sb.Append(ck(縮排 + 2)).Append(o.ToString("yyyy-MM-dd HH:mm:ss"));
+                    sb.Append(Indent(縮排 + 2)).Append(o.ToString("yyyy-MM-dd HH:mm:ss"));
                     break;
                 case IList[] o:
                     for (int i = 0; i < o.Length; i++)
                     {
                         sb.Append(name?.Replace(":", string.Format(":[{0}]", i)));
-                        sb.Append(ck(縮排 + 2)).AppendLine(string.Join(", ", o[i]));
+                        sb.Append(Indent(縮排 + 2)).AppendLine(string.Join(", ", o[i]));
                     }
                     break;
                 case IList o:
@@ -298,7 +298,7 @@ namespace Connection
                         // Items are dumped at the same indent, each followed by an indent-only
                         // line.
                         PrintAllProperties(item, ref sb, name, 縮排, true);
-                        sb.AppendLine(ck(縮排 + 2));
+                        sb.AppendLine(Indent(縮排 + 2));
                     }
                     break;
                 default:
@@ -348,7 +348,7 @@ namespace Connection
             stringbuilder = sb.AppendLine();
         }
 
-        internal static string ck(int n)
+        internal static string Indent(int n)
         {
             // Returns n spaces.
             return string.Join("", Enumerable.Repeat(' ', n).ToArray());
