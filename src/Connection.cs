@@ -187,7 +187,7 @@ namespace Connection
                 // A keep-alive is sent only after the link has been idle longer than
                 // Frequency_KeepConnect and no send is in progress. Sends, received data and a new
                 // BLE link restart LastCommandSend.
-                if (LastCommandSend.Elapsed.Ticks > (ConnectionKeep.Frequency_KeepConnect).Ticks && !IsCommunication)
+                if (LastCommandSend.Elapsed.Ticks > ConnectionKeep.Frequency_KeepConnect.Ticks && !IsCommunication)
                 {
                     var monitor = dataMonitor;
                     if (monitor != null)
@@ -256,7 +256,7 @@ namespace Connection
                 {
                     // Any pairing request is accepted without user confirmation, matching
                     // DevicePairingKinds.None.
-                    bluetoothLEDevice.DeviceInformation.Pairing.Custom.PairingRequested += (s, e) => PairingRequestedAccept(s, e);
+                    bluetoothLEDevice.DeviceInformation.Pairing.Custom.PairingRequested += PairingRequestedAccept;
                     var pairResult = await bluetoothLEDevice.DeviceInformation.Pairing.Custom.PairAsync(DevicePairingKinds.None).AsTask();
                     // A failed pairing falls through to the "not paired" result.
                     if (pairResult.Status != DevicePairingResultStatus.Paired)
@@ -477,8 +477,7 @@ namespace Connection
             OnOriginDataReceived?.Invoke(Stopwatch.Elapsed, data);
             // This marks activity so the reply wait in SendMessageAsync extends its timeout.
             ReceiveAnything = true;
-            var p = GetEffectiveByte(data);
-            Resolve(p, _resolveEvent);
+            Resolve(GetEffectiveByte(data), _resolveEvent);
 
         }
 
@@ -531,7 +530,7 @@ namespace Connection
 
 
 
-        public delegate void OnSendRawDelegate(string EffectiveByte);
+        public delegate void OnSendRawDelegate(string Text);
         public event OnSendRawDelegate OnSendRaw;
         protected virtual void Inject_SendMessage(ref Message message, ref bool Reset, ref int Timeout)
         {
@@ -600,9 +599,8 @@ namespace Connection
 
                             if (snapshot != null)
                             {
-                                byte[] temp = new byte[message.Array[message.Index].Length];
-                                Array.Copy(message.Array[message.Index], 0, temp, 0, message.Array[message.Index].Length);
-                                OnSendRaw?.Invoke("Write:" + ToHexString(temp));
+                                byte[] temp;
+                                OnSendRaw?.Invoke("Write:" + ToHexString(message.Array[message.Index]));
                                 // Each HID report carries at most InputReportByteLength - 2
                                 // payload bytes, and the chunk length travels as a byte. With
                                 // 64-byte reports, a 130-byte message goes out as 62, 62 and 6
@@ -612,10 +610,7 @@ namespace Connection
                                     temp = new byte[snapshot.InputReportByteLength - 2];
                                     int MessageLength = Math.Min(temp.Length, message.Array[message.Index].Length - i);
                                     Array.Copy(message.Array[message.Index], i, temp, 0, MessageLength);
-                                    var _command = new CommandMessage((byte)MessageLength, temp, snapshot.InputReportByteLength);
-
-
-                                    snapshot.SendMessage(_command);
+                                    snapshot.SendMessage(new CommandMessage((byte)MessageLength, temp, snapshot.InputReportByteLength));
                                 }
                             }
                             else
@@ -691,16 +686,13 @@ namespace Connection
 
             if (snapshot != null)
             {
-                byte[] temp = new byte[message.Array[message.Index].Length];
-                Array.Copy(message.Array[message.Index], 0, temp, 0, message.Array[message.Index].Length);
+                byte[] temp;
                 for (int i = 0; i < message.Array[message.Index].Length; i += snapshot.InputReportByteLength - 2)
                 {
                     temp = new byte[snapshot.InputReportByteLength - 2];
                     int MessageLength = Math.Min(temp.Length, message.Array[message.Index].Length - i);
                     Array.Copy(message.Array[message.Index], i, temp, 0, MessageLength);
-                    var _command = new CommandMessage((byte)MessageLength, temp, snapshot.InputReportByteLength);
-
-                    snapshot.SendMessage(_command);
+                    snapshot.SendMessage(new CommandMessage((byte)MessageLength, temp, snapshot.InputReportByteLength));
                 }
             }
         }

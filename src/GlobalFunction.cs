@@ -46,7 +46,7 @@ namespace Connection
             if (p != null)
                 for (int i = 0; i < p.Length; i++)
                 {
-                    str.Append(p[i].ToString("X2").PadLeft(2, '0'));
+                    str.Append(p[i].ToString("X2"));
                     // The delimiter goes only between bytes, never after the last one. For
                     // example, {0x0A, 0xFF} with "," gives "0A,FF".
                     if (i != p.Length - 1) str.Append(Delimiter);
@@ -116,8 +116,7 @@ namespace Connection
         /// </summary>
         public static string FourByte_ToASCII(List<byte> bytes, int index)
         {
-            string 轉string = Encoding.ASCII.GetString(bytes.Skip(index).Take(4).ToArray());
-            return 轉string;
+            return Encoding.ASCII.GetString(bytes.Skip(index).Take(4).ToArray());
         }
 
         /// <summary>
@@ -125,8 +124,7 @@ namespace Connection
         /// </summary>
         public static string FourByte_ToASCII(byte[] bytes, int index)
         {
-            string 轉string = Encoding.ASCII.GetString(bytes.Skip(index).Take(4).ToArray());
-            return 轉string;
+            return Encoding.ASCII.GetString(bytes.Skip(index).Take(4).ToArray());
         }
 
         public static bool GetBit(byte Byte, int Index)
@@ -152,8 +150,8 @@ namespace Connection
         public static void SetBit(ref byte Byte, int Index, bool Bool)
         {
             if (Index < 0 || Index > 7) throw new ArgumentOutOfRangeException("Index");
-            if (Bool) Byte = (byte)(Byte | (byte)(1 << Index));
-            else Byte = (byte)(Byte & (byte)~(1 << Index));
+            if (Bool) Byte = (byte)(Byte | (1 << Index));
+            else Byte = (byte)(Byte & ~(1 << Index));
         }
 
         public static T InvokeAsyncMethod<T>(Func<Task<T>> func)
@@ -166,8 +164,7 @@ namespace Connection
             try
             {
                 // Blocks the calling thread. Any failure arrives wrapped in an AggregateException.
-                T t = func().Result;
-                return t;
+                return func().Result;
             }
             finally
             {
@@ -293,7 +290,7 @@ namespace Connection
                     break;
                 case IList o:
                     sb.Append(name);
-                    foreach (var item in obj as IList)
+                    foreach (var item in o)
                     {
                         // Items are dumped at the same indent, each followed by an indent-only
                         // line.
@@ -323,9 +320,7 @@ namespace Connection
                         // its own name.
                         foreach (PropertyDescriptor descriptor in TypeDescriptor.GetProperties(obj))
                         {
-                            string tt = descriptor.Name;
-                            object oo = descriptor.GetValue(obj);
-                            PrintAllProperties(oo, ref sb, tt, 縮排, true);
+                            PrintAllProperties(descriptor.GetValue(obj), ref sb, descriptor.Name, 縮排, true);
                         }
                         if (!string.IsNullOrEmpty(name)) 縮排 -= 2;//非前兩次遞迴
                     }
